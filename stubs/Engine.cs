@@ -33,8 +33,8 @@ public sealed class World(bool userspace)
     private readonly List<(double At, Action Action)> _queue = new();
     private double _time;
 
-    public bool IsDisposed { get; set; }
-    public bool IsDestroyed { get; set; }
+    public bool IsDisposed { get; }
+    public bool IsDestroyed { get; }
     public Slot RootSlot { get; } = new();
 
     public bool IsUserspace() => userspace;
